@@ -52,4 +52,18 @@ namespace Windows7Shortcuts
         public int Bottom;
     }
 
+    /// <summary>
+    /// Placement of a window in the user32 layout. showCmd is 1 for a normal window and 3 for a
+    /// maximized one; rcNormalPosition is the rectangle the window has when it is restored.
+    /// </summary>
+    public struct WINDOWPLACEMENT
+    {
+        public int length;
+        public int flags;
+        public uint showCmd;
+        public System.Drawing.Point ptMinPosition;
+        public System.Drawing.Point ptMaxPosition;
+        public RECT rcNormalPosition;
+    }
+
 }

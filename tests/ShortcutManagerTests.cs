@@ -30,6 +30,8 @@ namespace Windows7Shortcuts.Tests
 
             public Rectangle Screen => System.Windows.Forms.Screen.GetBounds(Form);
 
+            public Rectangle RightHalf => new Rectangle(Screen.Width / 2, 0, Screen.Width / 2, Screen.Height);
+
             public void ShowProgram()
             {
                 Form = new MainForm();
@@ -94,7 +96,7 @@ namespace Windows7Shortcuts.Tests
         public void CtrlAltRightMovesTheForegroundWindowToTheRightHalf()
         {
             using (var desktop = new Desktop())
-                Assert.Equal(new Rectangle(desktop.Screen.Width / 2, 0, desktop.Screen.Width / 2, desktop.Screen.Height), desktop.Press("ctrl+alt+Right"));
+                Assert.Equal(desktop.RightHalf, desktop.Press("ctrl+alt+Right"));
         }
 
         [Fact]
@@ -146,8 +148,7 @@ namespace Windows7Shortcuts.Tests
                 Assert.Equal(left, desktop.Press("ctrl+alt+Right"));
 
                 desktop.ShowProgram();
-                var right = new Rectangle(desktop.Screen.Width / 2, 0, desktop.Screen.Width / 2, desktop.Screen.Height);
-                Assert.Equal(right, desktop.Press("ctrl+alt+Right"));
+                Assert.Equal(desktop.RightHalf, desktop.Press("ctrl+alt+Right"));
                 Assert.Equal(left, desktop.Press("ctrl+alt+shift+Down"));
             }
         }

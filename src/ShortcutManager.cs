@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Windows7Shortcuts
@@ -15,7 +16,9 @@ namespace Windows7Shortcuts
             AlignLeft,
             AlignRight,
             Maximized,
-            Normal
+            Normal,
+            AlignTop,
+            AlignBottom
         }
 
         /// <summary>
@@ -240,12 +243,12 @@ namespace Windows7Shortcuts
             // Un-maximizes before resizing; otherwise the move would apply to a maximized window.
             WindowsApiHelper.ShowWindow(foregroundWindow, 1u);
             // The halves use the bounds of the screen holding this program's form, not the target
-            // window's screen. For example, on a 1920x1080 screen the window becomes 960x1080 at x
-            // 960.
+            // window's screen. For example, on a 1920x1080 screen at the origin the window becomes
+            // 960x1080 at x 960.
             var width = Screen.GetBounds(_form).Width / 2;
             var height = Screen.GetBounds(_form).Height;
-            var left = width;
-            var top = 0;
+            var left = Screen.GetBounds(_form).X + width;
+            var top = Screen.GetBounds(_form).Y;
             WindowsApiHelper.MoveWindow(foregroundWindow, left, top, width, height, true);
             SetState(foregroundWindow, WindowState.AlignRight);
         }
@@ -258,8 +261,8 @@ namespace Windows7Shortcuts
             WindowsApiHelper.ShowWindow(foregroundWindow, 1u);
             var width = Screen.GetBounds(_form).Width / 2;
             var height = Screen.GetBounds(_form).Height;
-            var left = 0;
-            var top = 0;
+            var left = Screen.GetBounds(_form).X;
+            var top = Screen.GetBounds(_form).Y;
             WindowsApiHelper.MoveWindow(foregroundWindow, left, top, width, height, true);
             SetState(foregroundWindow, WindowState.AlignLeft);
         }
@@ -272,10 +275,10 @@ namespace Windows7Shortcuts
             WindowsApiHelper.ShowWindow(foregroundWindow, 1u);
             var width = Screen.GetBounds(_form).Width;
             var height = Screen.GetBounds(_form).Height / 2;
-            var left = 0;
-            var top = 0;
+            var left = Screen.GetBounds(_form).X;
+            var top = Screen.GetBounds(_form).Y;
             WindowsApiHelper.MoveWindow(foregroundWindow, left, top, width, height, true);
-            SetState(foregroundWindow, WindowState.AlignLeft);
+            SetState(foregroundWindow, WindowState.AlignTop);
         }
 
         private void AlignBottom()
@@ -286,12 +289,12 @@ namespace Windows7Shortcuts
             WindowsApiHelper.ShowWindow(foregroundWindow, 1u);
             var width = Screen.GetBounds(_form).Width;
             var height = Screen.GetBounds(_form).Height / 2;
-            var left = 0;
+            var left = Screen.GetBounds(_form).X;
             // The bottom half starts where the top half ends. For example, a height of 1080 gives
-            // 540 at y 540.
-            var top = height;
+            // 540 at y 540 on a screen at the origin.
+            var top = Screen.GetBounds(_form).Y + height;
             WindowsApiHelper.MoveWindow(foregroundWindow, left, top, width, height, true);
-            SetState(foregroundWindow, WindowState.AlignLeft);
+            SetState(foregroundWindow, WindowState.AlignBottom);
         }
 
         /// <summary>
@@ -314,6 +317,7 @@ namespace Windows7Shortcuts
         private void PersistWindowState(IntPtr window)
         {
             WINDOWPLACEMENT wp = new WINDOWPLACEMENT();
+            wp.length = Marshal.SizeOf(wp);
             WindowsApiHelper.GetWindowPlacement(window, ref wp);
             if (_windowStatus.ContainsKey(window))
             {

@@ -102,36 +102,28 @@ namespace Windows7Shortcuts
         private void InstallShortCuts()
         {
             // Ctrl + Alt + Left; Left Align
-            var shortCutKey = Keys.Control | Keys.Alt | Keys.Space | Keys.LButton | Keys.MButton;
-            RegisterShortCut(shortCutKey, LeftAlignShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Left, LeftAlignShortCutId);
 
             // Ctrl + Alt + Right; Right Align
-            var shiftUpKey = Keys.Control | Keys.Alt | Keys.Space | Keys.LButton | Keys.MButton | Keys.RButton;
-            RegisterShortCut(shiftUpKey, RightAlignShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Right, RightAlignShortCutId);
 
             // Ctrl + Alt + Up; Top Align
-            var topKey = Keys.Control | Keys.Alt | Keys.Space | Keys.RButton | Keys.MButton;
-            RegisterShortCut(topKey, TopAlignShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Up, TopAlignShortCutId);
 
             // Ctrl + Alt + Down; bottom align
-            var alternativeBottom = Keys.Control | Keys.Alt | Keys.Space | Keys.Back;
-            RegisterShortCut(alternativeBottom, BottomAlignShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Down, BottomAlignShortCutId);
 
             // Ctrl + Alt + Shift + Up; Maximize
-            var shiftTopKey = Keys.Control | Keys.Alt | Keys.Space | Keys.Shift | Keys.RButton | Keys.MButton;
-            RegisterShortCut(shiftTopKey, MaximizeShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Shift | Keys.Up, MaximizeShortCutId);
 
             // Ctrl + Alt + Shift + Down; Normalize
-            var alternativeShiftBottom = Keys.Control | Keys.Alt | Keys.Space | Keys.Shift | Keys.Back;
-            RegisterShortCut(alternativeShiftBottom, NormalizeShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Shift | Keys.Down, NormalizeShortCutId);
 
             // Ctrl + Alt + Shift + Up; Shift Left
-            var shiftLeftKey = Keys.Control | Keys.Alt | Keys.Space | Keys.Shift | Keys.RButton | Keys.MButton;
-            RegisterShortCut(shiftLeftKey, ShiftLeftShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Shift | Keys.Up, ShiftLeftShortCutId);
 
             // Ctrl + Alt + Shift + Down; Shift right
-            var alternativeShiftUpKey = Keys.Control | Keys.Alt | Keys.Space | Keys.Shift | Keys.Back;
-            RegisterShortCut(alternativeShiftUpKey, ShiftRightShortCutId);
+            RegisterShortCut(Keys.Control | Keys.Alt | Keys.Shift | Keys.Down, ShiftRightShortCutId);
         }
 
         /// <summary>

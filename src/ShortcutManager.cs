@@ -169,14 +169,14 @@ namespace Windows7Shortcuts
                 modifiers = modifiers | (int)WindowsModifierKey.Ctrl;
             if ((shortCut & Keys.Shift) == Keys.Shift)
                 modifiers = modifiers | (int)WindowsModifierKey.Shift;
-            Keys virtual_keyCode = shortCut & ~Keys.Control & ~Keys.Shift & ~Keys.Alt;
+            Keys virtualKeyCode = shortCut & ~Keys.Control & ~Keys.Shift & ~Keys.Alt;
 
             // RegisterHotKey ties the hotkey to the thread that owns the window, so the call is
             // marshalled to the form's UI thread. Its boolean result is not checked.
             _form.Invoke(new RegisterDelegate(() =>
             {
                 _shortCutId = shortCutId;
-                WindowsApiHelper.RegisterHotKey(_form.Handle, shortCutId, modifiers, (int)virtual_keyCode);
+                WindowsApiHelper.RegisterHotKey(_form.Handle, shortCutId, modifiers, (int)virtualKeyCode);
             }));
         }
 

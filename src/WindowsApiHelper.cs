@@ -13,7 +13,7 @@ namespace Windows7Shortcuts
         public static extern bool MoveWindow(IntPtr handle, int x, int y, int width, int height, bool redraw);
 
         [DllImport("user32.dll")]
-        public static extern bool RegisterHotKey(IntPtr hWnd, int id, int fsModifiers, int vlc);
+        public static extern bool RegisterHotKey(IntPtr hWnd, int id, int fsModifiers, int vk);
 
         [DllImport("user32.dll")]
         public static extern bool UnregisterHotKey(IntPtr hWnd, int id);

@@ -313,8 +313,6 @@ namespace Windows7Shortcuts
             WindowsApiHelper.GetWindowPlacement(window, ref wp);
             if (_windowStatus.ContainsKey(window))
             {
-                var previousValue = _windowStatus[window];
-                _windowStatus[window] = previousValue;
                 return;
             }
 
